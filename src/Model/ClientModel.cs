@@ -1,6 +1,5 @@
 using System;
 using S22.Imap;
-using EmailClient.Model.Extensions;
 using EmailClient.Model;
 using EmailClient.ViewModel;
 using System.Threading;

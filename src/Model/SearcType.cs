@@ -1,5 +1,5 @@
 namespace EmailClient.Model
 {
     public enum SearcType
-    { Text, Email };
+    { All, Email };
 }

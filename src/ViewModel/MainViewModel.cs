@@ -11,7 +11,7 @@ using System.Net.Mail;
 using MimeKit;
 using System.IO;
 using System.Windows.Data;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using MimeKit.Encodings;
 
 
@@ -897,7 +897,7 @@ namespace EmailClient.ViewModel
                                 {
                                     var m = new Multipart();
                                     m.Add(bodytpart);
-                                    var att = new AttachmentCollection();
+                                    var att = new MimeKit.AttachmentCollection();
                                     foreach (var item in e.Attachments)
                                     {
                                         att.Add(item.Name, item.ContentStream);
