@@ -114,13 +114,13 @@ namespace S22.Imap
         }
 
         /// <summary>
-        /// Throws FolderNotFoundException for a mailbox that doesn't exist.
+        /// Asks the server for the mailbox's status, so it throws for a mailbox that doesn't exist.
         /// </summary>
         public void GetMailboxInfo(string mailbox)
         {
             lock (_sync)
             {
-                _client.GetFolder(mailbox);
+                _client.GetFolder(mailbox).Status(StatusItems.Count);
             }
         }
 
