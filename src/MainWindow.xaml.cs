@@ -2,6 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Threading;
 using EmailClient.Model;
 using EmailClient.ViewModel;
@@ -43,6 +45,7 @@ namespace EmailClient
         {
             var model = wm;
             model.ClientModel.ClientNewMessageEvent += (sender, e) => Dispatcher.BeginInvoke(new Action(() => model.UpdateCommand.Execute(null)));
+            model.ShowNotifyEvent += ShowNotify;
 
             if (_updateTimer != null)
                 _updateTimer.Stop();
@@ -51,6 +54,49 @@ namespace EmailClient
             _updateTimer.Start();
 
             model.IsModelRegistered = true;
+        }
+
+        /// <summary>
+        /// Restores the window if it is minimized and brings it to the front.
+        /// </summary>
+        public void BringToFront()
+        {
+            if (WindowState == WindowState.Minimized)
+                WindowState = WindowState.Normal;
+            Activate();
+        }
+
+        void ShowNotify()
+        {
+            var balloon = (FrameworkElement)FindResource("NotifyBalloon");
+            balloon.DataContext = wm;
+            _tray.ShowCustomBalloon(balloon, PopupAnimation.Slide, 10000);
+        }
+
+        /// <summary>
+        /// NotifyMailView lists the mails themselves, so the command gets each one wrapped.
+        /// </summary>
+        void NotifyMail_Click(object sender, RoutedEventArgs e)
+        {
+            var mail = (MailViewModel)((FrameworkElement)sender).DataContext;
+            wm.NotifyViewModel.SelectNotifyMailCommand.Execute(new NotifyMailModel(mail));
+            _tray.CloseBalloon();
+            BringToFront();
+        }
+
+        void Search_GotFocus(object sender, RoutedEventArgs e)
+        {
+            wm.SearchModel.IsTouchedtoText = true;
+        }
+
+        void Search_LostFocus(object sender, RoutedEventArgs e)
+        {
+            wm.SearchModel.IsTouchedtoText = false;
+        }
+
+        void Search_KeyUp(object sender, KeyEventArgs e)
+        {
+            wm.SearchModel.PreviewKeyUp(sender, e);
         }
 
         void MainWindow_Closing(object sender, CancelEventArgs e)

@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 using Microsoft.VisualBasic.ApplicationServices;
 
 namespace EmailClient
@@ -28,12 +27,7 @@ namespace EmailClient
 
         protected override void OnStartupNextInstance(StartupNextInstanceEventArgs e)
         {
-            app.Dispatcher.BeginInvoke(new Action(() =>
-            {
-                if (app.MainWindow.WindowState == WindowState.Minimized)
-                    app.MainWindow.WindowState = WindowState.Normal;
-                app.MainWindow.Activate();
-            }));
+            app.Dispatcher.BeginInvoke(new Action(((MainWindow)app.MainWindow).BringToFront));
         }
     }
 }

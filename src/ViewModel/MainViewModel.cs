@@ -811,7 +811,10 @@ namespace EmailClient.ViewModel
             {
                 return _serverSetCommand ?? (_serverSetCommand = new DelegateCommand(() =>
                 {
-                    
+                    if (ClientModel.LoginModel.IsEnabled)
+                    {
+                        AccountManager.EditAccountCommand.Execute(ClientModel.LoginModel);
+                    }
                 }));
             }
         }
