@@ -10,7 +10,8 @@ namespace EmailClient.Controls
     public partial class AccountManagerDialog : Window
     {
         /// <summary>
-        /// Only loads the XAML, which holds an empty grid.
+        /// Only loads the XAML. The DataContext is the AccountManager that ShowAccountManagerCommand
+        /// hands it.
         /// </summary>
         public AccountManagerDialog()
         {
