@@ -27,7 +27,8 @@ namespace EmailClient
 
         protected override void OnStartupNextInstance(StartupNextInstanceEventArgs e)
         {
-            app.Dispatcher.BeginInvoke(new Action(((MainWindow)app.MainWindow).BringToFront));
+            // MainWindow may only be read on the application's own thread.
+            app.Dispatcher.BeginInvoke(new Action(() => ((MainWindow)app.MainWindow).BringToFront()));
         }
     }
 }
