@@ -59,11 +59,14 @@ namespace EmailClient.Tests
             Assert.Equal(2, runs);
             Assert.Same(error, failed);
 
+            // Work swallows what success throws once cancelled, so the calls are counted, not failed.
             var cancelled = new CancellationToken(true);
             runs = 0;
-            model.Work(() => { runs++; throw error; }, cancelled, () => Assert.Fail("success ran"), ex => Assert.Fail("fail ran"));
-            model.Work(() => runs++, cancelled, () => Assert.Fail("success ran"), ex => Assert.Fail("fail ran"));
+            int reported = 0;
+            model.Work(() => { runs++; throw error; }, cancelled, () => reported++, ex => reported++);
+            model.Work(() => runs++, cancelled, () => reported++, ex => reported++);
             Assert.Equal(2, runs);
+            Assert.Equal(0, reported);
         }
 
         [Fact]
