@@ -27,30 +27,33 @@ namespace EmailClient
             DataContext = wm;
 
             // MakeCurrent ignores an account already marked current, so the saved mark is cleared
-            // before the account is made current again, which loads its folders and mails.
+            // before the account is made current again, which loads its folders and mails and
+            // refreshes them from the server.
             var current = wm.AccountManager.Accounts.FirstOrDefault(n => n.IsCurrent);
             if (current != null)
             {
                 current.IsCurrent = false;
-                wm.AccountManager.MakeCurrentCommand.Execute(current);
+                wm.AccountManager.MakeCurrentwitUpdateCommand.Execute(current);
             }
             Closing += MainWindow_Closing;
         }
 
         /// <summary>
-        /// Called after every account switch: new mail pushed by the server and a timer every
-        /// UpdateInterval minutes run UpdateCommand on the UI thread.
+        /// Called after every account switch, edit or deletion: new mail pushed by the server and a
+        /// timer every UpdateInterval minutes run UpdateCommand on the UI thread, unless a refresh
+        /// is already running, since UpdateCommand would cancel it.
         /// </summary>
         public void RegisterModel()
         {
             var model = wm;
-            model.ClientModel.ClientNewMessageEvent += (sender, e) => Dispatcher.BeginInvoke(new Action(() => model.UpdateCommand.Execute(null)));
-            model.ShowNotifyEvent += ShowNotify;
+            model.ClientModel.ClientNewMessageEvent += (sender, e) => Dispatcher.BeginInvoke(new Action(() => { if (!model.IsUpdating) model.UpdateCommand.Execute(null); }));
+            if (!model.IsModelRegistered)
+                model.ShowNotifyEvent += ShowNotify;
 
             if (_updateTimer != null)
                 _updateTimer.Stop();
             _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(model.ClientModel.LoginModel.UpdateInterval) };
-            _updateTimer.Tick += (sender, e) => model.UpdateCommand.Execute(null);
+            _updateTimer.Tick += (sender, e) => { if (!model.IsUpdating) model.UpdateCommand.Execute(null); };
             _updateTimer.Start();
 
             model.IsModelRegistered = true;

@@ -226,16 +226,20 @@ namespace EmailClient.Model
 
                                     if (acc.IsCurrent)
                                     {
+                                        CurrentAccount = acc;
                                         // A running update is cancelled before the client is
-                                        // rebuilt with the edited login.
+                                        // rebuilt with the edited login. The old client is logged
+                                        // out and the new one registered for push and the timer.
                                         if (Parent.IsUpdating)
                                             Parent.tokenSource.Cancel();
 
+                                        Task.Factory.StartNew(Parent.ClientModel.LogOut);
                                         Parent.ClientModel = new ClientModel()
                                         {
                                             LoginModel = acc
 
                                         };
+                                        Helpers.Main.RegisterModel();
                                     }
                                 }
                             }
@@ -271,6 +275,7 @@ namespace EmailClient.Model
                                     MakeCurrentCommand.Execute(Accounts[0]);
                                 else
                                 {
+                                    Task.Factory.StartNew(Helpers.Main.wm.ClientModel.LogOut);
                                     Helpers.Main.wm = new MainViewModel()
                                     {
                                         AccountManager = this
@@ -278,6 +283,7 @@ namespace EmailClient.Model
 
                                     Parent = Helpers.Main.wm;
                                     Helpers.Main.DataContext = Helpers.Main.wm;
+                                    Helpers.Main.RegisterModel();
                                 }
 
                             }
