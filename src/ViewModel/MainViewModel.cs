@@ -235,8 +235,6 @@ namespace EmailClient.ViewModel
                 {
                     if (ClientModel.LoginModel.IsEnabled)
                     {
-                        var client = ClientModel.Client;
-                        
                         // Each mail's flag change goes to the server as its own background task.
                         // The local flag and IsUnSeen change at once, without waiting for the
                         // server.
@@ -251,7 +249,7 @@ namespace EmailClient.ViewModel
                                     // The full flag list is sent, not only the change, so the
                                     // local MessageFlags must mirror the server's flags. Otherwise
                                     // other flags would be overwritten.
-                                    client.SetMessageFlags(mail.Uid, SelectedFolder.Name, mail.MessageFlags.ToArray());
+                                    ClientModel.Client.SetMessageFlags(mail.Uid, SelectedFolder.Name, mail.MessageFlags.ToArray());
                                 }, tokenSource.Token, null, null, true);
                             });
                         }
@@ -269,7 +267,6 @@ namespace EmailClient.ViewModel
                 {
                     if (ClientModel.LoginModel.IsEnabled)
                     {
-                        var client = ClientModel.Client;
                         foreach (var mail in SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked).Select(n => n))
                         {
                             // Guarded so Seen is never added twice to the list sent to the server.
@@ -282,7 +279,7 @@ namespace EmailClient.ViewModel
                             {
                                 ClientModel.Work(() =>
                                 {
-                                    client.SetMessageFlags(mail.Uid, SelectedFolder.Name, mail.MessageFlags.ToArray());
+                                    ClientModel.Client.SetMessageFlags(mail.Uid, SelectedFolder.Name, mail.MessageFlags.ToArray());
                                 }, tokenSource.Token, null, null, true);
                             });
                         }
@@ -726,15 +723,9 @@ namespace EmailClient.ViewModel
                     tokenSource.Token.ThrowIfCancellationRequested();
                     if (part.Disposition.Type == ContentDispositionType.Attachment)
                     {
-                        // A part with parameters adds one attachment entry per parameter value.
-                        // One without falls back to the disposition file name.
-                        if (part.Parameters.Count > 0)
-                        {
-                            foreach (var item in part.Parameters)
-                                att.Add(new Model.AttachmentModel { Name = item.Value, Size = part.Size });
-                        }else {
-                            att.Add(new Model.AttachmentModel { Name = part.Disposition.Filename, Size = part.Size });
-                        }
+                        // Each attachment part adds one entry, named by its name parameter or,
+                        // without one, by the disposition file name.
+                        att.Add(new Model.AttachmentModel { Name = part.Parameters.ContainsKey("name") ? part.Parameters["name"] : part.Disposition.Filename, Size = part.Size });
                         return false;
                     }
                     else
