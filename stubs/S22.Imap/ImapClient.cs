@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Mail;
 using System.Net.Security;
+using System.Text;
 using System.Threading;
 using MailKit;
 using MailKit.Net.Imap;
@@ -97,11 +98,16 @@ namespace S22.Imap
             }
         }
 
+        /// <summary>
+        /// A name that holds the server's separator is created under its parent folder.
+        /// </summary>
         public void CreateMailbox(string mailbox)
         {
             lock (_sync)
             {
-                _client.GetFolder(_client.PersonalNamespaces[0]).Create(mailbox, true);
+                var index = mailbox.LastIndexOf(_client.PersonalNamespaces[0].DirectorySeparator);
+                var parent = index < 0 ? _client.GetFolder(_client.PersonalNamespaces[0]) : _client.GetFolder(mailbox.Substring(0, index));
+                parent.Create(mailbox.Substring(index + 1), true);
             }
         }
 
@@ -186,8 +192,11 @@ namespace S22.Imap
                     }
                     else if (text != null && (string.IsNullOrEmpty(message.Body) || text.IsHtml))
                     {
-                        // Of a plain and an HTML alternative, the HTML one is kept.
-                        message.Body = text.Text;
+                        // Of a plain and an HTML alternative, the HTML one is kept. The content is
+                        // decoded as sent, since TextPart.Text turns line ends into the platform's.
+                        var body = new MemoryStream();
+                        text.Content.DecodeTo(body);
+                        message.Body = (text.ContentType.CharsetEncoding ?? Encoding.UTF8).GetString(body.ToArray());
                         message.IsBodyHtml = text.IsHtml;
                     }
                 }
@@ -220,13 +229,15 @@ namespace S22.Imap
             }
         }
 
+        /// <summary>
+        /// Marks the messages deleted and seen. Nothing is expunged, so mail that another client
+        /// has only marked deleted stays.
+        /// </summary>
         public void DeleteMessages(IEnumerable<uint> uids, string mailbox)
         {
             lock (_sync)
             {
-                var folder = Open(mailbox, FolderAccess.ReadWrite);
-                folder.AddFlags(uids.Select(n => new UniqueId(n)).ToList(), MessageFlags.Deleted, true);
-                folder.Expunge();
+                Open(mailbox, FolderAccess.ReadWrite).AddFlags(uids.Select(n => new UniqueId(n)).ToList(), MessageFlags.Deleted | MessageFlags.Seen, true);
             }
         }
 
