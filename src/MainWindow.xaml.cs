@@ -46,14 +46,15 @@ namespace EmailClient
         public void RegisterModel()
         {
             var model = wm;
-            model.ClientModel.ClientNewMessageEvent += (sender, e) => Dispatcher.BeginInvoke(new Action(() => { if (!model.IsUpdating) model.UpdateCommand.Execute(null); }));
+            Action update = () => { if (!model.IsUpdating) model.UpdateCommand.Execute(null); };
+            model.ClientModel.ClientNewMessageEvent += (sender, e) => Dispatcher.BeginInvoke(update);
             if (!model.IsModelRegistered)
                 model.ShowNotifyEvent += ShowNotify;
 
             if (_updateTimer != null)
                 _updateTimer.Stop();
             _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(model.ClientModel.LoginModel.UpdateInterval) };
-            _updateTimer.Tick += (sender, e) => { if (!model.IsUpdating) model.UpdateCommand.Execute(null); };
+            _updateTimer.Tick += (sender, e) => update();
             _updateTimer.Start();
 
             model.IsModelRegistered = true;
