@@ -316,6 +316,8 @@ namespace S22.Imap
                     var inbox = watcher.Inbox;
                     inbox.Open(FolderAccess.ReadOnly);
                     var count = inbox.Count;
+                    // MailKit lowers Count on an expunge without raising CountChanged.
+                    inbox.MessageExpunged += (sender, e) => count--;
                     inbox.CountChanged += (sender, e) =>
                     {
                         var handler = _newMessage;
