@@ -134,7 +134,11 @@ namespace S22.Imap
         {
             lock (_sync)
             {
-                return Open(mailbox, FolderAccess.ReadOnly).Search(criteria.Query).Select(n => n.Id).ToList();
+                var folder = Open(mailbox, FolderAccess.ReadOnly);
+                // The watcher hears new mail on its own connection; a NOOP lets the server report it
+                // on this one too, since the server searches only the mails it has reported here.
+                _client.NoOp();
+                return folder.Search(criteria.Query).Select(n => n.Id).ToList();
             }
         }
 
