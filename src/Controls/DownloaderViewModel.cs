@@ -155,10 +155,11 @@ namespace EmailClient.Controls
                                                                                         bool flag;
                                                                                         // When the part has parameters, matching any
                                                                                         // parameter value equal to FileName is enough, and
-                                                                                        // the disposition filename is not checked.
+                                                                                        // the disposition filename still counts, since
+                                                                                        // parameters such as charset hold no name.
                                                                                         if (part.Parameters.Count > 0)
                                                                                         {
-                                                                                            flag = part.Parameters.Any(n => n.Value == FileName);
+                                                                                            flag = part.Parameters.Any(n => n.Value == FileName) || part.Disposition.Filename == FileName;
                                                                                         }
                                                                                         else
                                                                                         {
