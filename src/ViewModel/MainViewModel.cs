@@ -581,6 +581,10 @@ namespace EmailClient.ViewModel
 
                     IsUpdating = true;
                     isShownToollbar = false;
+                    // The refresh and its continuation keep the source it started with: a cancel
+                    // still stops it after Reset has replaced that source, and once it is replaced
+                    // the continuation leaves the newer refresh's state alone.
+                    var source = tokenSource;
                     // The whole refresh runs off the calling thread. Every change to Folders or
                     // Mails inside it goes through the dispatcher, because those collections are
                     // bound to the view.
@@ -591,22 +595,22 @@ namespace EmailClient.ViewModel
                         ClientModel.Work(() =>
                         {
                             boxes = ClientModel.Client.ListMailboxes().ToList();
-                        },tokenSource.Token,() =>
+                        },source.Token,() =>
                         {
                             // Folders are brought in line with the server list first. The loop
                             // below then fetches mail for exactly the folders the server reports.
                             _updateLocalFolders(boxes);
                             // Cancellation is checked between folders. A cancelled refresh stops
                             // after the folder it is working on and does not walk the rest.
-                            tokenSource.Token.ThrowIfCancellationRequested();
+                            source.Token.ThrowIfCancellationRequested();
                             foreach (var f in Folders)
                             {
-                                tokenSource.Token.ThrowIfCancellationRequested();
-                                _updateFolderMails(f);
-                                tokenSource.Token.ThrowIfCancellationRequested();
+                                source.Token.ThrowIfCancellationRequested();
+                                _updateFolderMails(f, source.Token);
+                                source.Token.ThrowIfCancellationRequested();
                             }
                         },null,true);
-                    }, tokenSource.Token).ContinueWith((a) => Reset())
+                    }, source.Token).ContinueWith((a) => { if (tokenSource == source) Reset(); })
                     .ContinueWith((a)=>Reset(),TaskContinuationOptions.OnlyOnCanceled)
                     .ContinueWith((a)=>Reset(),TaskContinuationOptions.OnlyOnFaulted);
                 }));
@@ -657,7 +661,7 @@ namespace EmailClient.ViewModel
         /// days that is not marked deleted. Mails outside that window are removed locally, and only
         /// unknown UIDs are downloaded.
         /// </summary>
-        private void _updateFolderMails(FolderViewModel folder)
+        private void _updateFolderMails(FolderViewModel folder, CancellationToken token)
         {
             List<uint> uids = new List<uint>();
             folder.IsUpdating = true;
@@ -668,7 +672,7 @@ namespace EmailClient.ViewModel
                 uids = ClientModel.Client.Search(SearchCondition.SentSince(DateTime.Now.Date.Subtract(TimeSpan.FromDays(ClientModel.LoginModel.FilterDayInterval)))
                                                                          .And(SearchCondition.Undeleted()),
                                                                          folder.Name).ToList();
-            }, tokenSource.Token,
+            }, token,
             () =>
             {
                 {
@@ -692,8 +696,8 @@ namespace EmailClient.ViewModel
                         {
                             // Checked before each message fetch, so cancelling stops a large
                             // folder between messages.
-                            tokenSource.Token.ThrowIfCancellationRequested();
-                            _updateMail(un, folder);
+                            token.ThrowIfCancellationRequested();
+                            _updateMail(un, folder, token);
                         }
                     }
                 }
@@ -708,7 +712,7 @@ namespace EmailClient.ViewModel
         /// Downloads one message, its attachment names and its flags. It then inserts the mail at
         /// the top of the folder on the UI thread.
         /// </summary>
-        private void _updateMail(uint n, FolderViewModel folder)
+        private void _updateMail(uint n, FolderViewModel folder, CancellationToken token)
         {
             MailMessage message = null;
             IList<S22.Imap.MessageFlag> flags = null;
@@ -720,7 +724,7 @@ namespace EmailClient.ViewModel
                 // transfer to body text.
                 message = ClientModel.Client.GetMessage(n, part =>
                 {
-                    tokenSource.Token.ThrowIfCancellationRequested();
+                    token.ThrowIfCancellationRequested();
                     if (part.Disposition.Type == ContentDispositionType.Attachment)
                     {
                         // Each attachment part adds one entry, named by its name parameter or,
@@ -741,7 +745,7 @@ namespace EmailClient.ViewModel
                     }
                 }, false, folder.Name);
                 flags = ClientModel.Client.GetMessageFlags(n, folder.Name).ToList();
-            }, tokenSource.Token, () => {
+            }, token, () => {
                 {
                     var isUnseen = !flags.Contains(MessageFlag.Seen);
                     var isFlagged = flags.Contains(MessageFlag.Flagged);
