@@ -603,7 +603,7 @@ namespace EmailClient.ViewModel
                             // Cancellation is checked between folders. A cancelled refresh stops
                             // after the folder it is working on and does not walk the rest.
                             source.Token.ThrowIfCancellationRequested();
-                            foreach (var f in Folders)
+                            foreach (var f in Folders.ToList())
                             {
                                 source.Token.ThrowIfCancellationRequested();
                                 _updateFolderMails(f, source.Token);
