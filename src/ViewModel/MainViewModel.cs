@@ -1037,9 +1037,10 @@ namespace EmailClient.ViewModel
                             }));
                             // A server move gives the mail a new UID in the target folder. It is
                             // found by comparing the target's date-window search before and after
-                            // the move.
+                            // the move. Mails already moved are counted, so a retry skips them.
+                            int moved = 0;
                             ClientModel.Work(()=> {
-                                foreach(var mail in movemails)
+                                foreach(var mail in movemails.Skip(moved))
                                 {
                                     var initialsearch = ClientModel.Client.Search(SearchCondition.SentSince(DateTime.Now.Date.Subtract(TimeSpan.FromDays(ClientModel.LoginModel.FilterDayInterval)))
                                                                          .And(SearchCondition.Undeleted()),
@@ -1053,6 +1054,7 @@ namespace EmailClient.ViewModel
                                     // target list below.
                                     var newuid = aftersearch.Where(nn=> !initialsearch.Contains(nn)).FirstOrDefault();
                                     mail.Uid = newuid;
+                                    moved++;
                                 }
                             }, tokenSource.Token,()=> {
                                 Application.Current.Dispatcher.BeginInvoke(new Action(()=> {
@@ -1069,11 +1071,12 @@ namespace EmailClient.ViewModel
                                 }));
                                 
                             },(ex)=> {
-                                // On failure every mail goes back to the source folder, including
-                                // any already moved before the error.
+                                // On failure the mails not yet moved go back to the source folder.
+                                // Those already moved carry target UIDs and show there at the next
+                                // refresh.
                                 Application.Current.Dispatcher.BeginInvoke(new Action(()=>
                                 {
-                                    foreach (var mail in movemails)
+                                    foreach (var mail in movemails.Skip(moved))
                                     {
                                         mail.Parent = sourcefolder;
                                         sourcefolder.Mails.Add(mail);
