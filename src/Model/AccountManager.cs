@@ -272,7 +272,15 @@ namespace EmailClient.Model
                             {
                                 CurrentAccount = null;
                                 if (Accounts.Count > 0)
+                                {
+                                    // Disabled, the deleted account is not saved by
+                                    // MakeCurrentCommand over the store file deleted below, so
+                                    // its work is cancelled and it is logged out here.
+                                    d.IsEnabled = false;
+                                    Helpers.Main.wm.tokenSource.Cancel();
+                                    Task.Factory.StartNew(Helpers.Main.wm.ClientModel.LogOut);
                                     MakeCurrentCommand.Execute(Accounts[0]);
+                                }
                                 else
                                 {
                                     Task.Factory.StartNew(Helpers.Main.wm.ClientModel.LogOut);
