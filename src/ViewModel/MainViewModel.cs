@@ -249,7 +249,7 @@ namespace EmailClient.ViewModel
                                     // The full flag list is sent, not only the change, so the
                                     // local MessageFlags must mirror the server's flags. Otherwise
                                     // other flags would be overwritten.
-                                    ClientModel.Client.SetMessageFlags(mail.Uid, SelectedFolder.Name, mail.MessageFlags.ToArray());
+                                    ClientModel.Client.SetMessageFlags(mail.Uid, mail.Parent.Name, mail.MessageFlags.ToArray());
                                 }, tokenSource.Token, null, null, true);
                             });
                         }
@@ -279,7 +279,7 @@ namespace EmailClient.ViewModel
                             {
                                 ClientModel.Work(() =>
                                 {
-                                    ClientModel.Client.SetMessageFlags(mail.Uid, SelectedFolder.Name, mail.MessageFlags.ToArray());
+                                    ClientModel.Client.SetMessageFlags(mail.Uid, mail.Parent.Name, mail.MessageFlags.ToArray());
                                 }, tokenSource.Token, null, null, true);
                             });
                         }
@@ -310,7 +310,7 @@ namespace EmailClient.ViewModel
                             {
                                 ClientModel.Work(() =>
                                 {
-                                    ClientModel.Client.SetMessageFlags(mail.Uid, SelectedFolder.Name, mail.MessageFlags.ToArray());
+                                    ClientModel.Client.SetMessageFlags(mail.Uid, mail.Parent.Name, mail.MessageFlags.ToArray());
                                 }, tokenSource.Token, null, null, true);
                             });
                         }
@@ -336,7 +336,7 @@ namespace EmailClient.ViewModel
                             {
                                 ClientModel.Work(() =>
                                 {
-                                    ClientModel.Client.SetMessageFlags(mail.Uid, SelectedFolder.Name, mail.MessageFlags.ToArray());
+                                    ClientModel.Client.SetMessageFlags(mail.Uid, mail.Parent.Name, mail.MessageFlags.ToArray());
                                 }, tokenSource.Token, null, null, true);
                             });
                         }
