@@ -882,9 +882,9 @@ namespace EmailClient.ViewModel
                                 message2.To.Add(new MailboxAddress(e.To, e.To));
                                 message2.Subject = e.Subject;
 
-                                // An empty or null body is sent as it is. Any other text is
+                                // An empty or null body is sent empty. Any other text is
                                 // wrapped in a UTF-8 HTML page with the display font.
-                                var bodytpart = new TextPart("html") { Text = string.IsNullOrEmpty(e.Message) ? e.Message : string.Format("<html><head><meta http-equiv='Content-Type' content='text/html; charset={0}' /></head><body style='font-family: Segoe UI,times, serif; font-size:12pt; '>{1}</body></html>", "UTF-8", e.Message) };
+                                var bodytpart = new TextPart("html") { Text = string.IsNullOrEmpty(e.Message) ? string.Empty : string.Format("<html><head><meta http-equiv='Content-Type' content='text/html; charset={0}' /></head><body style='font-family: Segoe UI,times, serif; font-size:12pt; '>{1}</body></html>", "UTF-8", e.Message) };
                                 // With no attachments the body is a single HTML part. Otherwise a
                                 // multipart holds the body first and then each attachment.
                                 if (e.Attachments.Count == 0)
