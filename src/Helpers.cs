@@ -152,7 +152,7 @@ namespace EmailClient
             long l = (long)f;
             string[] s = { "bytes","KB", "MB", "GB" };
             int i = 0;
-            while (l > 1024 && i < 4)
+            while (l > 1024 && i < s.Length - 1)
             {
                 l /= 1024;
                 i++;
