@@ -46,11 +46,11 @@ namespace EmailClient
         {
             using (var client = new MailKit.Net.Smtp.SmtpClient())
             {
+                if (isTest) { client.Timeout = (int)TimeSpan.FromSeconds(10).TotalMilliseconds; }
+                else if ((from a in message.Attachments select a).Count() > 0) { client.Timeout = (int)TimeSpan.FromMinutes(120).TotalMilliseconds; }
                 client.Connect(loginmodel.OutGoingMailServer, loginmodel.OutgoingPort, loginmodel.UseSSL);
                 client.AuthenticationMechanisms.Remove("XOAUTH2");
                 client.Authenticate(loginmodel.User, loginmodel.Password);
-                if (isTest) { client.Timeout = (int)TimeSpan.FromSeconds(10).TotalMilliseconds; }
-                else if ((from a in message.Attachments select a).Count() > 0) { client.Timeout = (int)TimeSpan.FromMinutes(120).TotalMilliseconds; }
                 client.Send(message);
                 client.Disconnect(true);
             }
@@ -58,16 +58,18 @@ namespace EmailClient
 
         public static void SendMail(MailMessage message, LoginModel loginmodel, bool isTest = false)
         {
-            var _client = new System.Net.Mail.SmtpClient();
-            _client.DeliveryMethod = SmtpDeliveryMethod.Network;
-            _client.UseDefaultCredentials = false;
-            _client.Host = loginmodel.OutGoingMailServer;
-            _client.Port = loginmodel.OutgoingPort;
-            if (isTest) { _client.Timeout = (int)TimeSpan.FromSeconds(10).TotalMilliseconds; }
-            else if (message.Attachments.Count > 0) { _client.Timeout = (int)TimeSpan.FromMinutes(120).TotalMilliseconds; }
-            _client.Credentials = new NetworkCredential(loginmodel.User, loginmodel.Password);
-            _client.EnableSsl = loginmodel.UseSSL;
-            _client.Send(message);
+            using (var _client = new System.Net.Mail.SmtpClient())
+            {
+                _client.DeliveryMethod = SmtpDeliveryMethod.Network;
+                _client.UseDefaultCredentials = false;
+                _client.Host = loginmodel.OutGoingMailServer;
+                _client.Port = loginmodel.OutgoingPort;
+                if (isTest) { _client.Timeout = (int)TimeSpan.FromSeconds(10).TotalMilliseconds; }
+                else if (message.Attachments.Count > 0) { _client.Timeout = (int)TimeSpan.FromMinutes(120).TotalMilliseconds; }
+                _client.Credentials = new NetworkCredential(loginmodel.User, loginmodel.Password);
+                _client.EnableSsl = loginmodel.UseSSL;
+                _client.Send(message);
+            }
         }
 
         public static void SaveMailAttachment(this Attachment attachment, string fullfilename)
