@@ -249,6 +249,7 @@ namespace EmailClient.Model
                         }
                         catch (Exception ex)
                         {
+                            IsTested = false;
                             myform.Append("Incoming Server: Failed");
                             myform.Append("\n");
                     
