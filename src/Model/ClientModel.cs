@@ -101,9 +101,11 @@ namespace EmailClient.Model
                 }
                 catch (Exception ex)
                 {
-                    // Errors are only traced; the client stays null and the next Client access
-                    // tries again.
+                    // Errors are only traced; the half-made client is disposed, the client stays
+                    // null and the next Client access tries again.
                     System.Diagnostics.Trace.WriteLine(ex.Message.ToString());
+                    if (_client != null)
+                        _client.Dispose();
                     _client = null ;
                 }
             }
