@@ -37,22 +37,26 @@ namespace EmailClient.Model
             get
             {
                 // A failed InitializeClient leaves the client null, so this getter can return null
-                // and callers must expect that.
-                if (_client == null)
+                // and callers must expect that. The lock keeps a re-initialisation on another
+                // thread from replacing the client between the checks.
+                lock (_initializelock)
                 {
-                    InitializeClient();
-                }
-
-                if (_client != null)
-                {
-                    // Logs in again if the connection dropped its authentication, so callers
-                    // always get an authed client when one exists.
-                    if (!_client.Authed)
+                    if (_client == null)
                     {
-                        _client.Login(this.LoginModel.User, this.LoginModel.Password, AuthMethod.Login);
+                        InitializeClient();
                     }
+
+                    if (_client != null)
+                    {
+                        // Logs in again if the connection dropped its authentication, so callers
+                        // always get an authed client when one exists.
+                        if (!_client.Authed)
+                        {
+                            _client.Login(this.LoginModel.User, this.LoginModel.Password, AuthMethod.Login);
+                        }
+                    }
+                    return _client;
                 }
-                return _client;
             }
         }
 
