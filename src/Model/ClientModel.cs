@@ -184,7 +184,12 @@ namespace EmailClient.Model
                 }
 
                 //重新初始化ClientModel
-                this.InitializeClient();
+                // Under the operation lock, so that another thread's running process keeps its
+                // client until it ends.
+                lock (_this)
+                {
+                    this.InitializeClient();
+                }
                 
 
                 if (!reStartIfFails)
