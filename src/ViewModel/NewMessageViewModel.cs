@@ -121,8 +121,9 @@ namespace EmailClient.ViewModel
                         (d) =>
                         {
                             // Removing an attachment that is not in the list leaves the list
-                            // unchanged.
-                            Attachments.Remove(d);
+                            // unchanged. A removed one is disposed, which closes its file.
+                            if (Attachments.Remove(d))
+                                d.Dispose();
                         })
                     );
 
