@@ -80,7 +80,7 @@ namespace EmailClient.Model
                         return  (SaveModel)formater.Deserialize(openfile);
                     }
                 }
-                catch(Exception ex)
+                catch(Exception)
                 {
                     return new SaveModel();
                 }
@@ -190,7 +190,7 @@ namespace EmailClient.Model
                         return (AccountManager)formater.Deserialize(file);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     return new AccountManager();
                 }

@@ -6,10 +6,8 @@ using System.Collections.ObjectModel;
 using S22.Imap;
 using System.Net.Mime;
 
-using System.Linq;
 using System.Windows;
 using System.Windows.Forms;
-using System.Collections.Generic;
 
 
 namespace EmailClient.ViewModel
