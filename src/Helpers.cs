@@ -47,7 +47,7 @@ namespace EmailClient
             using (var client = new MailKit.Net.Smtp.SmtpClient())
             {
                 if (isTest) { client.Timeout = (int)TimeSpan.FromSeconds(10).TotalMilliseconds; }
-                else if ((from a in message.Attachments select a).Count() > 0) { client.Timeout = (int)TimeSpan.FromMinutes(120).TotalMilliseconds; }
+                else if (message.Attachments.Count() > 0) { client.Timeout = (int)TimeSpan.FromMinutes(120).TotalMilliseconds; }
                 client.Connect(loginmodel.OutGoingMailServer, loginmodel.OutgoingPort, loginmodel.UseSSL);
                 client.AuthenticationMechanisms.Remove("XOAUTH2");
                 client.Authenticate(loginmodel.User, loginmodel.Password);

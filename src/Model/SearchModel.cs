@@ -150,7 +150,7 @@ namespace EmailClient.Model
         {
             if (!string.IsNullOrEmpty(text))
             {
-                var mails = Parent.Folders.SelectMany(n => n.Mails.Select(m => m));
+                var mails = Parent.Folders.SelectMany(n => n.Mails);
                 string str = text.ToLowerInvariant();
                 if (type == SearcType.Email)
                 {

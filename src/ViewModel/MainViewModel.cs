@@ -238,7 +238,7 @@ namespace EmailClient.ViewModel
                         // Each mail's flag change goes to the server as its own background task.
                         // The local flag and IsUnSeen change at once, without waiting for the
                         // server.
-                        foreach (var mail in SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked).Select(n => n))
+                        foreach (var mail in SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked))
                         {
                             mail.MessageFlags.Remove(MessageFlag.Seen);
                             mail.IsUnSeen = true;
@@ -267,7 +267,7 @@ namespace EmailClient.ViewModel
                 {
                     if (ClientModel.LoginModel.IsEnabled)
                     {
-                        foreach (var mail in SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked).Select(n => n))
+                        foreach (var mail in SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked))
                         {
                             // Guarded so Seen is never added twice to the list sent to the server.
                             if (!mail.MessageFlags.Contains(MessageFlag.Seen))
@@ -297,7 +297,7 @@ namespace EmailClient.ViewModel
                 {
                     if (ClientModel.LoginModel.IsEnabled)
                     {
-                        foreach (var mail in SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked).Select(n => n))
+                        foreach (var mail in SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked))
                         {
                             // Guarded so Flagged is never added twice to the list sent to the
                             // server.
@@ -328,7 +328,7 @@ namespace EmailClient.ViewModel
                 {
                     if (ClientModel.LoginModel.IsEnabled)
                     {
-                        foreach (var mail in SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked).Select(n => n))
+                        foreach (var mail in SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked))
                         {
                             mail.MessageFlags.Remove(MessageFlag.Flagged);
                             mail.IsFlagged = false;
@@ -475,7 +475,7 @@ namespace EmailClient.ViewModel
                         // again.
                         Task.Factory.StartNew(() =>
                         {
-                            var deletemails = e.Mails.Where(n => n.IsSelected || n.IsMarked).Select(n => n).ToList();
+                            var deletemails = e.Mails.Where(n => n.IsSelected || n.IsMarked).ToList();
                             foreach (var mail in deletemails)
                             {
                                 // Stops any content download still running for a mail about to be
@@ -1027,7 +1027,7 @@ namespace EmailClient.ViewModel
                             // The source folder is captured once, so later selection changes do
                             // not affect where mails are restored on failure.
                             var sourcefolder = SelectedFolder;
-                            var movemails = SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked).Select(n => n).ToList();
+                            var movemails = SelectedFolder.Mails.Where(n => n.IsSelected || n.IsMarked).ToList();
                             //Dispatcher
                             Application.Current.Dispatcher.BeginInvoke(new Action(()=> {
                                 foreach (var mail in movemails)
