@@ -107,7 +107,7 @@ namespace EmailClient.Model
                 {
                     // Errors are only traced; the half-made client is disposed, the client stays
                     // null and the next Client access tries again.
-                    System.Diagnostics.Trace.WriteLine(ex.Message.ToString());
+                    System.Diagnostics.Trace.WriteLine(ex.Message);
                     if (_client != null)
                         _client.Dispose();
                     _client = null ;

@@ -261,7 +261,7 @@ namespace EmailClient.Model
                             }
                             else
                             {
-                                myform.Append(ex.Message.ToString());
+                                myform.Append(ex.Message);
                             }
                             myform.Append("\n");
                         }
@@ -300,7 +300,7 @@ namespace EmailClient.Model
                             IsSmtpEnabled = false;
                             myform.Append("Outgoing Server: Failed");
                             myform.Append("\n");
-                            myform.Append(ex.Message.ToString());
+                            myform.Append(ex.Message);
                         }
                         // A single box reports both servers.
                         MessageBox.Show(myform.ToString());

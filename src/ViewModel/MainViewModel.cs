@@ -376,7 +376,7 @@ namespace EmailClient.ViewModel
                         (ex) => {
                             {
                                 //Create Folder Exception
-                                MessageBox.Show(ex.Message.ToString());
+                                MessageBox.Show(ex.Message);
                             }
                         }, true);
 
@@ -448,13 +448,13 @@ namespace EmailClient.ViewModel
                                 },
                                 (ex) => {
                                     {
-                                        MessageBox.Show(ex.Message.ToString());
+                                        MessageBox.Show(ex.Message);
                                     }
                                 }, true);
                         }
                         catch (Exception ex)
                         {
-                            MessageBox.Show(ex.Message.ToString());
+                            MessageBox.Show(ex.Message);
                         }
                     }
                 }));
@@ -520,7 +520,7 @@ namespace EmailClient.ViewModel
                                         foreach (var mail in deletemails) { mail.IsSelected = false; mail.IsMarked = false; e.Mails.Add(mail); }
                                         
                                     }));
-                                    MessageBox.Show(ex.Message.ToString());
+                                    MessageBox.Show(ex.Message);
                                 }, true);
                         });
                     }
@@ -935,7 +935,7 @@ namespace EmailClient.ViewModel
                         }
                         catch (Exception ex)
                         {
-                            MessageBox.Show(ex.Message.ToString());
+                            MessageBox.Show(ex.Message);
                             return;
                         }
 
@@ -965,7 +965,7 @@ namespace EmailClient.ViewModel
                             {
                                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                                 {
-                                    MessageBox.Show(ex.Message.ToString());
+                                    MessageBox.Show(ex.Message);
                                 }));
                             }
                         }).ContinueWith((a) =>
@@ -1082,7 +1082,7 @@ namespace EmailClient.ViewModel
                                         sourcefolder.Mails.Add(mail);
                                     }
                                 }));
-                                MessageBox.Show(ex.Message.ToString());
+                                MessageBox.Show(ex.Message);
                             },true);
                         });
                     }
