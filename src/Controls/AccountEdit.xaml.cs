@@ -9,12 +9,12 @@ namespace EmailClient.Controls
     /// </summary>
     public partial class AccountEdit : Window
     {
-        ClientModel setmodel;
+        ClientModel clientModel;
         LoginModel loginmodel;
         public AccountEdit(ClientModel cm, LoginModel lm)
         {
             InitializeComponent();
-            setmodel = cm;
+            clientModel = cm;
             // The dialog edits a copy, so the passed account is not changed here. IsCanDisconnect
             // is taken from IsEnabled. Each setter in the initializer reruns Test, and the last
             // one decides IsCanTest.

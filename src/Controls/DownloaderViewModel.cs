@@ -152,20 +152,20 @@ namespace EmailClient.Controls
                                                                                     tokenSource.Token.ThrowIfCancellationRequested();
                                                                                     if (part.Disposition.Type == S22.Imap.ContentDispositionType.Attachment)
                                                                                     {
-                                                                                        bool flag;
+                                                                                        bool isMatch;
                                                                                         // When the part has parameters, matching any
                                                                                         // parameter value equal to FileName is enough, and
                                                                                         // the disposition filename still counts, since
                                                                                         // parameters such as charset hold no name.
                                                                                         if (part.Parameters.Count > 0)
                                                                                         {
-                                                                                            flag = part.Parameters.Any(n => n.Value == FileName) || part.Disposition.Filename == FileName;
+                                                                                            isMatch = part.Parameters.Any(n => n.Value == FileName) || part.Disposition.Filename == FileName;
                                                                                         }
                                                                                         else
                                                                                         {
-                                                                                            flag = part.Disposition.Filename == FileName;
+                                                                                            isMatch = part.Disposition.Filename == FileName;
                                                                                         }
-                                                                                        return flag;
+                                                                                        return isMatch;
                                                                                     }
                                                                                     return false;
                                                                                 }, true, _mailContentViewModel.Parent.Parent.Name);

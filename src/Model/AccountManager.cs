@@ -179,10 +179,10 @@ namespace EmailClient.Model
 
                                 // The default mailbox is opened only if a folder with that name
                                 // exists.
-                                var tt = newmodel.Folders.Where(n => n.Name == newmodel.DefaultMailBox).FirstOrDefault();
+                                var defaultFolder = newmodel.Folders.Where(n => n.Name == newmodel.DefaultMailBox).FirstOrDefault();
 
-                                if (tt != null)
-                                    newmodel.SelectFolderCommand.Execute(tt);
+                                if (defaultFolder != null)
+                                    newmodel.SelectFolderCommand.Execute(defaultFolder);
 
 
                             }

@@ -234,7 +234,7 @@ namespace EmailClient.Model
                 {
                     if (IsCanTest)
                     {
-                        StringBuilder myform=new StringBuilder();
+                        StringBuilder result=new StringBuilder();
                      
                         try
                         {
@@ -243,27 +243,27 @@ namespace EmailClient.Model
                                 imapclient.Login(User, Password, AuthMethod.Login);
                                 // Set only after Login returns without throwing.
                                 IsTested = true;
-                                myform.Append("Incoming Server: Succesfull");
-                                myform.Append("\n");
+                                result.Append("Incoming Server: Succesfull");
+                                result.Append("\n");
                             }
                         }
                         catch (Exception ex)
                         {
                             IsTested = false;
-                            myform.Append("Incoming Server: Failed");
-                            myform.Append("\n");
+                            result.Append("Incoming Server: Failed");
+                            result.Append("\n");
                     
                             // Credential failures get a fixed text. Other failures show the
                             // exception message.
                             if (ex is InvalidCredentialsException)
                             {
-                                myform.Append(@"username or password not correct!");
+                                result.Append(@"username or password not correct!");
                             }
                             else
                             {
-                                myform.Append(ex.Message);
+                                result.Append(ex.Message);
                             }
-                            myform.Append("\n");
+                            result.Append("\n");
                         }
                         // The outgoing test runs even when the incoming test failed. Both results
                         // go into the same message.
@@ -292,18 +292,18 @@ namespace EmailClient.Model
                                     Body = "Test Message"
                                 }, this, true);
                             }
-                            myform.Append("Outgoing Server: Succesfull");
+                            result.Append("Outgoing Server: Succesfull");
                             IsSmtpEnabled = true;
                         }
                         catch (Exception ex)
                         {
                             IsSmtpEnabled = false;
-                            myform.Append("Outgoing Server: Failed");
-                            myform.Append("\n");
-                            myform.Append(ex.Message);
+                            result.Append("Outgoing Server: Failed");
+                            result.Append("\n");
+                            result.Append(ex.Message);
                         }
                         // A single box reports both servers.
-                        MessageBox.Show(myform.ToString());
+                        MessageBox.Show(result.ToString());
                     }
                 })); 
             }

@@ -869,7 +869,7 @@ namespace EmailClient.ViewModel
                         //Standard
                         MailMessage message = null;
                         //Advanced
-                        MimeMessage message2 = null;
+                        MimeMessage mimeMessage = null;
                         try
                         {
                             // Port 465 builds a MimeKit message; any other port uses
@@ -877,10 +877,10 @@ namespace EmailClient.ViewModel
                             // which message it sends.
                             if (loginmodel.OutgoingPort == 465)
                             {
-                                message2 = new MimeMessage();
-                                message2.From.Add(new MailboxAddress(loginmodel.DisplayName, loginmodel.User));
-                                message2.To.Add(new MailboxAddress(e.To, e.To));
-                                message2.Subject = e.Subject;
+                                mimeMessage = new MimeMessage();
+                                mimeMessage.From.Add(new MailboxAddress(loginmodel.DisplayName, loginmodel.User));
+                                mimeMessage.To.Add(new MailboxAddress(e.To, e.To));
+                                mimeMessage.Subject = e.Subject;
 
                                 // An empty or null body is sent empty. Any other text is
                                 // wrapped in a UTF-8 HTML page with the display font.
@@ -889,7 +889,7 @@ namespace EmailClient.ViewModel
                                 // multipart holds the body first and then each attachment.
                                 if (e.Attachments.Count == 0)
                                 {
-                                    message2.Body = bodytpart;
+                                    mimeMessage.Body = bodytpart;
                                 }
                                 else
                                 {
@@ -903,14 +903,14 @@ namespace EmailClient.ViewModel
                                     foreach (var item in att)
                                         m.Add(item);
 
-                                    message2.Body = m;
+                                    mimeMessage.Body = m;
                                 }
 
                                 if (e.IsReplyTo)
                                 {
                                     // For a reply, the recipient address is also placed in
                                     // Reply-To.
-                                    message2.ReplyTo.Add(new MailboxAddress(e.To, e.To));
+                                    mimeMessage.ReplyTo.Add(new MailboxAddress(e.To, e.To));
                                 }
                             }
                             else
@@ -946,7 +946,7 @@ namespace EmailClient.ViewModel
                             {
                                 if (loginmodel.OutgoingPort == 465)
                                 {
-                                    Helpers.SendMail(message2, loginmodel, false);
+                                    Helpers.SendMail(mimeMessage, loginmodel, false);
                                 }
                                 else
                                 {
