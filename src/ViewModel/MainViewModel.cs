@@ -547,7 +547,7 @@ namespace EmailClient.ViewModel
             }
         }
 
-        public bool isShownToollbar = false;
+        public bool isNotifyShown = false;
 
         private DelegateCommand _updateCommand;
         public bool istaskworking=false;
@@ -580,7 +580,7 @@ namespace EmailClient.ViewModel
                     }
 
                     IsUpdating = true;
-                    isShownToollbar = false;
+                    isNotifyShown = false;
                     // The refresh and its continuation keep the source it started with: a cancel
                     // still stops it after Reset has replaced that source, and once it is replaced
                     // the continuation leaves the newer refresh's state alone.
@@ -761,10 +761,10 @@ namespace EmailClient.ViewModel
                     // check reads the list after the insert.
                     Application.Current.Dispatcher.BeginInvoke(new Action(() => {
                         folder.Mails.Insert(0, newmail);
-                        // The notification shows at most once per refresh. isShownToollbar is
+                        // The notification shows at most once per refresh. isNotifyShown is
                         // cleared when a refresh starts and set in _setNewMessageNotify, and only
                         // unseen new mail in the default mailbox triggers it.
-                        if (isUnseen && newmail.IsNewMessage && !isShownToollbar && folder.Name==DefaultMailBox)
+                        if (isUnseen && newmail.IsNewMessage && !isNotifyShown && folder.Name==DefaultMailBox)
                         {
                             this._setNewMessageNotify();
                         }
@@ -780,7 +780,7 @@ namespace EmailClient.ViewModel
         /// </summary>
         private void _setNewMessageNotify()
         {
-            isShownToollbar = true;
+            isNotifyShown = true;
             // Assumes the default mailbox exists in Folders. The caller only reaches here while
             // inserting into a folder whose name equals DefaultMailBox.
             var folder = Folders.FirstOrDefault(k => k.Name == DefaultMailBox);
