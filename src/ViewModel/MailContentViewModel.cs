@@ -29,7 +29,6 @@ namespace EmailClient.ViewModel
                 Subject = Parent.Subject;
                 DateTime = Parent.DateTime;
                 var mailContentKey = Parent.ContentKey;
-                var uid = Parent.Uid;
                 var folderstore = Parent.Parent.Parent.ClientModel.LoginModel.StoreFolderName;
                 if (mailContentKey != null && SaveModel.IsHaveMailContent(mailContentKey.Value, folderstore))
                 {
