@@ -152,20 +152,10 @@ namespace EmailClient.Controls
                                                                                     tokenSource.Token.ThrowIfCancellationRequested();
                                                                                     if (part.Disposition.Type == S22.Imap.ContentDispositionType.Attachment)
                                                                                     {
-                                                                                        bool isMatch;
-                                                                                        // When the part has parameters, matching any
-                                                                                        // parameter value equal to FileName is enough, and
-                                                                                        // the disposition filename still counts, since
-                                                                                        // parameters such as charset hold no name.
-                                                                                        if (part.Parameters.Count > 0)
-                                                                                        {
-                                                                                            isMatch = part.Parameters.Any(n => n.Value == FileName) || part.Disposition.Filename == FileName;
-                                                                                        }
-                                                                                        else
-                                                                                        {
-                                                                                            isMatch = part.Disposition.Filename == FileName;
-                                                                                        }
-                                                                                        return isMatch;
+                                                                                        // A parameter value equal to FileName matches, and so
+                                                                                        // does the disposition filename, since parameters such
+                                                                                        // as charset hold no name.
+                                                                                        return part.Parameters.Any(n => n.Value == FileName) || part.Disposition.Filename == FileName;
                                                                                     }
                                                                                     return false;
                                                                                 }, true, _mailContentViewModel.Parent.Parent.Name);
